@@ -149,4 +149,27 @@ public class ProgramTests {
       finally { if (!remover.HasExited) remover.Kill(); }
     }
   }
+
+  [Fact]
+  public void LauncherOpensTheSiteInEdgeAsAnAppWindow() {
+    string home = NewFolder();
+    string share = Path.Combine(home, ".local", "share");
+    string installed = PlaceInstall(Path.Combine(share, "Programs", "RENBERIX", "Seoryudam"));
+    string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "browser");
+    foreach (string browser in new[] { "Microsoft/Edge/Application/msedge.exe", "Google/Chrome/Application/chrome.exe" }) {
+      string path = Path.Combine(share, browser);
+      Directory.CreateDirectory(Path.GetDirectoryName(path));
+      File.Copy(stub, path);
+    }
+    using (Process launcher = StartMono(home, "\"" + installed + "\"")) {
+      try {
+        Assert.True(launcher.WaitForExit(60000));
+        Assert.Equal(0, launcher.ExitCode);
+      }
+      finally { if (!launcher.HasExited) launcher.Kill(); }
+    }
+    string log = Path.Combine(home, "browser.log");
+    WaitFor(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"));
+    Assert.Equal(new[] { "msedge.exe --app=https://papers-app.example/" }, File.ReadAllLines(log));
+  }
 }
