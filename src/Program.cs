@@ -140,7 +140,7 @@ static class Program {
     }
     // A non-empty folder without the launcher exe is treated as an unknown state and aborts the
     // install.
-    if (Directory.Exists(InstallDir) && Directory.EnumerateFileSystemEntries(InstallDir).GetEnumerator().MoveNext() && !File.Exists(InstalledExe))
+    if (Directory.Exists(InstallDir) && Directory.GetFileSystemEntries(InstallDir).Length != 0 && !File.Exists(InstalledExe))
       throw new Exception("기존 설치 상태를 확인하지 못했습니다.");
     Directory.CreateDirectory(InstallDir);
     // The marker is written after the exe copy, so a failed copy never leaves a marker that would
